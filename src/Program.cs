@@ -43,8 +43,8 @@ namespace SendEmailConsole
             
 
             NetworkCredential cr = new NetworkCredential("mailer@mail.example", "<SMTP_PASSWORD>");
-            SmtpClient Smtp = new SmtpClient("mail.example");
-            Smtp.Port = 25;
+            SmtpClient Smtp = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.example");
+            Smtp.Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25");
             Smtp.Timeout = 60000;
             Smtp.UseDefaultCredentials = false;
             Smtp.Credentials = cr;

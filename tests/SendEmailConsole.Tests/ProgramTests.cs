@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using Xunit;
@@ -8,11 +9,12 @@ using Xunit;
 namespace SendEmailConsole.Tests
 {
     /// <summary>
-    /// Запускает программу как её пользователи, в новой рабочей папке
+    /// Запускает программу как её пользователи, в новой рабочей папке, и при необходимости заглушку SMTP-сервера
     /// </summary>
     public class ProgramTests : IDisposable
     {
         readonly string Dir = Directory.CreateTempSubdirectory().FullName;
+        Process Server;
 
         [Theory]
         [InlineData("Не переданы необходимые параметры!", "from@example.org")]
@@ -26,6 +28,43 @@ namespace SendEmailConsole.Tests
             // Любая попытка отправки на закрытый порт оставила бы эту ошибку
             Assert.DoesNotContain("Сообщение не отправлено!", output);
             Assert.DoesNotContain("Отправлено сообщение!", Log());
+        }
+
+        [Fact]
+        public void SendsBodyAndExistingAttachments()
+        {
+            File.WriteAllText(Path.Combine(Dir, "MessageBody.conf"), "Hello body");
+            File.WriteAllText(Path.Combine(Dir, "a.pdf"), "%PDF");
+            File.WriteAllText(Path.Combine(Dir, "b.txt"), "b");
+            Run(StartServer(), "from@example.org", "to@example.org, to2@example.org", "a.pdf,b.txt,missing.doc", "Report");
+            string mail = Mail();
+            Assert.Contains("From: from@example.org", mail);
+            Assert.Contains("To: to@example.org, to2@example.org", mail);
+            Assert.Contains("Subject: Report", mail);
+            Assert.Contains("Hello body", mail);
+            Assert.Contains("Content-Type: application/pdf; name=a.pdf", mail);
+            Assert.Contains("Content-Type: text/plain; name=b.txt", mail);
+            Assert.Contains("Отправлено сообщение!", Log());
+            Assert.EndsWith("Вложения: a.pdf, b.txt", Log().TrimEnd());
+        }
+
+        [Fact]
+        public void ThirdArgumentThatIsNoFileIsSubject()
+        {
+            Run(StartServer(), "from@example.org", "to@example.org", "Just a subject");
+            string mail = Mail();
+            Assert.Contains("Subject: Just a subject", mail);
+            Assert.DoesNotContain("Content-Disposition: attachment", mail);
+            Assert.Contains("Ошибка при определении тела письма!", Log());
+            Assert.Contains("Отправлено сообщение!", Log());
+        }
+
+        [Fact]
+        public void ReportsFailedSend()
+        {
+            string output = Run(FreePort(), "from@example.org", "to@example.org");
+            Assert.Contains("Сообщение не отправлено!", output);
+            Assert.Contains("Connection refused", Log());
         }
 
         /// <summary>
@@ -43,6 +82,14 @@ namespace SendEmailConsole.Tests
             }
             p.WaitForExit();
             return output;
+        }
+
+        int StartServer()
+        {
+            int port = FreePort();
+            Server = Start("MailServer.dll", port, port.ToString(), "mailbox", "mailer@mail.example", "<SMTP_PASSWORD>");
+            Server.StandardOutput.ReadLine();
+            return port;
         }
 
         Process Start(string dll, int port, params string[] args)
@@ -71,8 +118,14 @@ namespace SendEmailConsole.Tests
             return File.ReadAllText(Path.Combine(Dir, "SendingLOG.txt"));
         }
 
+        string Mail()
+        {
+            return File.ReadAllText(Directory.GetFiles(Path.Combine(Dir, "mailbox"), "*.eml").Single());
+        }
+
         public void Dispose()
         {
+            Server?.Kill(true);
             Directory.Delete(Dir, true);
         }
     }
