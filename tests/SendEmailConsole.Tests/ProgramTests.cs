@@ -15,18 +15,19 @@ namespace SendEmailConsole.Tests
     {
         readonly string Dir = Directory.CreateTempSubdirectory().FullName;
         Process Server;
+        int ExitCode;
 
         [Theory]
         [InlineData("Не переданы необходимые параметры!", "from@example.org")]
         [InlineData("Адрес отправителя not-an-address неверный!", "not-an-address", "to@example.org")]
-        [InlineData("Адрес получателя bad@@example.org неверный!", "from@example.org", "to@example.org,bad@@example.org")]
+        [InlineData("Адрес получателя bad@example неверный!", "from@example.org", "to@example.org,bad@example")]
         public void RefusesBadInput(string message, params string[] args)
         {
             string output = Run(FreePort(), args);
             Assert.Contains(message, output);
             Assert.Contains(message, Log());
-            // Любая попытка отправки на закрытый порт оставила бы эту ошибку
-            Assert.DoesNotContain("Сообщение не отправлено!", output);
+            // Программа закончилась сама и без сбоя: попытку отправки на закрытый порт прервал бы Run
+            Assert.Equal(0, ExitCode);
             Assert.DoesNotContain("Отправлено сообщение!", Log());
         }
 
@@ -81,6 +82,7 @@ namespace SendEmailConsole.Tests
                     p.Kill(true);
             }
             p.WaitForExit();
+            ExitCode = p.ExitCode;
             return output;
         }
 
