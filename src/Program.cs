@@ -30,6 +30,9 @@ namespace SendEmailConsole
 
             var sg = args[1];
             string[] ma = sg.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            // Аргумент без единого адреса проверяется целиком и отвергается как неверный
+            if (ma.Length == 0)
+                ma = new string[] { sg };
             for (int i = 0; i < ma.Length; i++)
             {
                 if (!Regex.IsMatch(ma[i], @"^(?(\"")(\"".+?\""@)|(([0-9a-zA-Z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-zA-Z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,6}))$"))
@@ -50,7 +53,7 @@ namespace SendEmailConsole
             Smtp.Credentials = cr;
             Smtp.EnableSsl = true;
             int CountPassing = 0;
-            string To = args[1];
+            string To = string.Join(", ", ma);
             string From = args[0];
             string Subject = args.Length == 4 ? args[3] : "default";
             // A missing or unreadable body file gives an empty body rather than stopping the send.
@@ -66,8 +69,8 @@ namespace SendEmailConsole
                 Subject = args.Length == 3 ? args[2] : Subject;
             }
 
-            // MailMessage takes To as the raw second argument, so it accepts comma-separated
-            // addresses; the space-split list above is used only for validation.
+            // MailMessage takes To as the checked addresses joined by commas, so recipients may be
+            // separated by commas or spaces.
             MailMessage msg = new MailMessage(From, To, Subject, Body);
             string geted_attachments = "";
             for (int i = 0; i < pn.Length; i++)

@@ -21,6 +21,7 @@ namespace SendEmailConsole.Tests
         [InlineData("Не переданы необходимые параметры!", "from@example.org")]
         [InlineData("Адрес отправителя not-an-address неверный!", "not-an-address", "to@example.org")]
         [InlineData("Адрес получателя bad@example неверный!", "from@example.org", "to@example.org,bad@example")]
+        [InlineData("Адрес получателя  неверный!", "from@example.org", "")]
         public void RefusesBadInput(string message, params string[] args)
         {
             string output = Run(FreePort(), args);
@@ -37,10 +38,10 @@ namespace SendEmailConsole.Tests
             File.WriteAllText(Path.Combine(Dir, "MessageBody.conf"), "Hello body");
             File.WriteAllText(Path.Combine(Dir, "a.pdf"), "%PDF");
             File.WriteAllText(Path.Combine(Dir, "b.txt"), "b");
-            Run(StartServer(), "from@example.org", "to@example.org, to2@example.org", "a.pdf,b.txt,missing.doc", "Report");
+            Run(StartServer(), "from@example.org", "to@example.org, to2@example.org to3@example.org", "a.pdf,b.txt,missing.doc", "Report");
             string mail = Mail();
             Assert.Contains("From: from@example.org", mail);
-            Assert.Contains("To: to@example.org, to2@example.org", mail);
+            Assert.Contains("To: to@example.org, to2@example.org, to3@example.org", mail);
             Assert.Contains("Subject: Report", mail);
             Assert.Contains("Hello body", mail);
             Assert.Contains("Content-Type: application/pdf; name=a.pdf", mail);
