@@ -28,43 +28,43 @@ namespace SendEmailConsole
                 return;
             }
 
-            var sg = args[1];
-            string[] ma = sg.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            var recipients = args[1];
+            string[] addresses = recipients.Split(new char[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries);
             // Аргумент без единого адреса проверяется целиком и отвергается как неверный
-            if (ma.Length == 0)
-                ma = new string[] { sg };
-            for (int i = 0; i < ma.Length; i++)
+            if (addresses.Length == 0)
+                addresses = new string[] { recipients };
+            for (int i = 0; i < addresses.Length; i++)
             {
-                if (!Regex.IsMatch(ma[i], @"^(?(\"")(\"".+?\""@)|(([0-9a-zA-Z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-zA-Z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,6}))$"))
+                if (!Regex.IsMatch(addresses[i], @"^(?(\"")(\"".+?\""@)|(([0-9a-zA-Z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-zA-Z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-zA-Z][-\w]*[0-9a-zA-Z]\.)+[a-zA-Z]{2,6}))$"))
                 {
-                    Console.WriteLine("Адрес получателя " + ma[i] + " неверный!");
-                    WriteEntryToLog("Адрес получателя " + ma[i] + " неверный!");
+                    Console.WriteLine("Адрес получателя " + addresses[i] + " неверный!");
+                    WriteEntryToLog("Адрес получателя " + addresses[i] + " неверный!");
                     return;
                 }
             }
 
             
 
-            NetworkCredential cr = new NetworkCredential("mailer@mail.example", "<SMTP_PASSWORD>");
+            NetworkCredential credential = new NetworkCredential("mailer@mail.example", "<SMTP_PASSWORD>");
             SmtpClient Smtp = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.example");
             Smtp.Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25");
             Smtp.Timeout = 60000;
             Smtp.UseDefaultCredentials = false;
-            Smtp.Credentials = cr;
+            Smtp.Credentials = credential;
             Smtp.EnableSsl = true;
             int CountPassing = 0;
-            string To = string.Join(", ", ma);
+            string To = string.Join(", ", addresses);
             string From = args[0];
             string Subject = args.Length == 4 ? args[3] : "default";
             // A missing or unreadable body file gives an empty body rather than stopping the send.
             string Body = getMessageBody("MessageBody.conf");
             var attch = args.Length > 2 ? args[2] : "";
             // убираем пустые записи
-            string[] pn = attch.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] attachmentPaths = attch.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             // A single entry that is not an existing file is treated as the subject instead of an
             // attachment list, but only when exactly three arguments were given; with four,
             // args[3] stays the subject.
-            if (pn.Length == 1 && !File.Exists(attch))
+            if (attachmentPaths.Length == 1 && !File.Exists(attch))
             {
                 Subject = args.Length == 3 ? args[2] : Subject;
             }
@@ -73,14 +73,14 @@ namespace SendEmailConsole
             // separated by commas or spaces.
             MailMessage msg = new MailMessage(From, To, Subject, Body);
             string geted_attachments = "";
-            for (int i = 0; i < pn.Length; i++)
+            for (int i = 0; i < attachmentPaths.Length; i++)
             {
                 // Paths that do not exist are silently skipped; only files actually attached are
                 // listed in the log entry.
-                if (File.Exists(pn[i]))
+                if (File.Exists(attachmentPaths[i]))
                 {
-                    msg.Attachments.Add(new Attachment(pn[i], DMimeTypes.MimeTypes.GetType(pn[i])));
-                    geted_attachments += pn[i] + ", ";
+                    msg.Attachments.Add(new Attachment(attachmentPaths[i], DMimeTypes.MimeTypes.GetType(attachmentPaths[i])));
+                    geted_attachments += attachmentPaths[i] + ", ";
                 }
                         
             }
