@@ -45,12 +45,11 @@ namespace SendEmailConsole
 
             
 
-            NetworkCredential credential = new NetworkCredential("mailer@mail.example", "<SMTP_PASSWORD>");
             SmtpClient Smtp = new SmtpClient(Environment.GetEnvironmentVariable("SMTP_HOST") ?? "mail.example");
             Smtp.Port = int.Parse(Environment.GetEnvironmentVariable("SMTP_PORT") ?? "25");
             Smtp.Timeout = 60000;
             Smtp.UseDefaultCredentials = false;
-            Smtp.Credentials = credential;
+            Smtp.Credentials = new NetworkCredential("mailer@mail.example", "<SMTP_PASSWORD>");
             Smtp.EnableSsl = true;
             int CountPassing = 0;
             string To = string.Join(", ", addresses);
