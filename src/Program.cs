@@ -112,7 +112,7 @@ namespace SendEmailConsole
             // Если первая попытка проваливается, то попытаться отправить сообщение до 11 раз
             while (!sended && CountPassing <= 10)
             {
-                System.Threading.Thread.Sleep(600000);                
+                Thread.Sleep(600000);                
 
                 try
                 {
